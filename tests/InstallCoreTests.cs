@@ -142,7 +142,7 @@ public class InstallCoreTests : IDisposable
     {
         InstallCore.Install(Zip((App, "v1"), ("a.txt", "a")), Target);
         var before = Snapshot(parent);
-        // "a.txt/x" cannot be placed while a.txt is a file, after the application was already replaced.
+        // Either beforeMove throws, or "a.txt/x" cannot be placed while a.txt is a file, after the application was replaced.
         Assert.ThrowsAny<Exception>(() => InstallCore.Install(Zip((App, "v2"), ("a.txt/x", "x")), Target,
             beforeMove: failBeforeMove ? () => throw new InvalidOperationException() : null));
         Assert.Equal(before, Snapshot(parent));
