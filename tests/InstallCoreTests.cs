@@ -71,7 +71,7 @@ public class InstallCoreTests : IDisposable
     {
         var legacy = Path.Combine(Target, LegacyCompatibility.Manifests[0]);
         Write(Target, App, "v0");
-        Write(Target, legacy, JsonSerializer.Serialize(new InstallManifest { Product = LegacyCompatibility.Products[0], Files = { [App] = Sha256("v0") } }));
+        Write(Target, LegacyCompatibility.Manifests[0], JsonSerializer.Serialize(new InstallManifest { Product = LegacyCompatibility.Products[0], Files = { [App] = Sha256("v0") } }));
         Assert.Equal(legacy, InstallCore.ExistingManifest(Target));
         InstallCore.Install(Zip((App, "v1")), Target);
         Assert.False(File.Exists(legacy));
