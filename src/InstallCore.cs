@@ -72,7 +72,6 @@ public static class InstallCore
         // A bare drive root is refused, so an install can never take over a whole drive.
         if (full.TrimEnd('\\') == root.TrimEnd('\\'))
             throw new IOException("Choose a dedicated application folder.");
-        // Validate existing ancestors only; a nonexistent path has no target/reparse risk.
         for (var current = full; current is not null; current = Path.GetDirectoryName(current))
         {
             // Existing ancestors only; a nonexistent path cannot be a link.
