@@ -230,7 +230,7 @@ public static class InstallCore
             var scheduled = true;
             foreach (var entry in files.Where(file => !committedMarker || !file.Equals(marker, StringComparison.OrdinalIgnoreCase))
                 .Concat(deepest.Where(dir => !dir.Equals(full, StringComparison.OrdinalIgnoreCase))))
-                if ((File.Exists(entry) || Directory.Exists(entry)))
+                if (File.Exists(entry) || Directory.Exists(entry))
                 {
                     if (!RegularScratchPath(full, entry)) return;
                     // Flag 0x4 with a null replacement asks Windows to delete the entry at the
@@ -385,7 +385,7 @@ public static class InstallCore
 
             // The manifest is written to a temporary file and moved over the old one, so readers
             // see either the old or the new manifest in full.
-            var pending = Path.Combine(target, ".rift-install.json.tmp");
+            var pending = Path.Combine(target, ManifestName + ".tmp");
             File.WriteAllText(pending, JsonSerializer.Serialize(next));
             File.Move(pending, manifest, overwrite: true);
             committed = true;
